@@ -61,10 +61,13 @@ public static class ShadowUpdateLauncher
 
     private static void CopyDirectoryForShadow(string sourceRoot, string shadowRoot)
     {
+        // Run from the install folder, the shadow copies sit below it in app/AppCache, which is
+        // skipped as well.
+        var shadowCache = NormalizeDirectoryPath(Path.Combine(shadowRoot, "..", ".."));
         foreach (var source in Directory.EnumerateFiles(sourceRoot, "*", SearchOption.AllDirectories))
         {
             var relative = Path.GetRelativePath(sourceRoot, source);
-            if (ShouldSkip(relative))
+            if (ShouldSkip(relative) || source.StartsWith(shadowCache, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

@@ -18,7 +18,7 @@ public sealed class UpdateOptions
     public string? ReportUrl { get; init; }
     public long LocalVersionCode { get; init; }
     public long TargetVersionCode { get; init; }
-    public int? MainProcessId { get; init; }
+    public int? MainProcessId { get; set; }
 
     /// <summary>验证选项是否有效</summary>
     public bool IsValid => !string.IsNullOrWhiteSpace(Url)
