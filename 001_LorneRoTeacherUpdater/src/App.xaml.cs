@@ -62,18 +62,19 @@ public partial class App : Application
         window.Show();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host != null)
         {
-            await _host.StopAsync(TimeSpan.FromSeconds(3));
+            // Shutdown does not wait for OnExit, so the host is stopped before it returns.
+            _host.StopAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult();
             _host.Dispose();
         }
 
         if (_singleInstanceMutex != null)
         {
-            // ReleaseMutex must run on the thread that acquired it; OnExit resumes on the UI
-            // thread after the await, which is the one that created it in OnStartup.
+            // ReleaseMutex must run on the thread that acquired it; OnExit runs on the UI thread,
+            // which is the one that created it in OnStartup.
             _singleInstanceMutex.ReleaseMutex();
             _singleInstanceMutex.Dispose();
         }

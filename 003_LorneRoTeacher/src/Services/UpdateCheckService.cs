@@ -215,8 +215,9 @@ public sealed class UpdateCheckService(
     private static long GetLocalVersionNumber()
     {
         var fileVersion = FileVersionInfo.GetVersionInfo(Environment.ProcessPath ?? "");
+        // A version without build or revision reports them as -1; they count as 0.
         return Version.TryParse(fileVersion.FileVersion, out var version)
-            ? long.Parse($"{version.Major}{version.Minor}{version.Build}{version.Revision}")
+            ? long.Parse($"{version.Major}{version.Minor}{Math.Max(version.Build, 0)}{Math.Max(version.Revision, 0)}")
             : 0;
     }
 
