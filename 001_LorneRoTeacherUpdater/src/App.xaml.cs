@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
+using LorneRo.Teacher.Core;
 using LorneRo.Teacher.Updater.Services;
 using LorneRo.Teacher.Updater.ViewModels;
 
@@ -86,7 +87,7 @@ public partial class App : Application
     {
         // Creating with initialOwner true and releasing right away only tests whether another
         // instance owns the name.
-        var mutex = new Mutex(true, "SolveNo.WhiteBoard.Teacher.Updater", out var createdNew);
+        var mutex = new Mutex(true, AppConstants.UpdaterMutexName, out var createdNew);
         try
         {
             if (!createdNew)
@@ -105,7 +106,7 @@ public partial class App : Application
 
     private bool TryAcquireSingleInstance()
     {
-        _singleInstanceMutex = new Mutex(true, "SolveNo.WhiteBoard.Teacher.Updater", out var createdNew);
+        _singleInstanceMutex = new Mutex(true, AppConstants.UpdaterMutexName, out var createdNew);
         if (createdNew)
         {
             return true;

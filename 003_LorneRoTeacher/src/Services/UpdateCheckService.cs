@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using LorneRo.Teacher.Core;
 using LorneRo.Teacher.Core.Models;
 using LorneRo.Teacher.Core.Services;
 
@@ -137,7 +138,7 @@ public sealed class UpdateCheckService(
         startInfo.ArgumentList.Add("--mainPid");
         startInfo.ArgumentList.Add(Environment.ProcessId.ToString());
         startInfo.ArgumentList.Add("--brand");
-        startInfo.ArgumentList.Add(info.Brand ?? "NorvoTixTeacher");
+        startInfo.ArgumentList.Add(info.Brand ?? AppConstants.Brand);
         startInfo.ArgumentList.Add("--machineId");
         startInfo.ArgumentList.Add(urlBuilder.DeviceId);
         startInfo.ArgumentList.Add("--localVersion");
