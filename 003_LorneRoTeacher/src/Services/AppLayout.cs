@@ -64,7 +64,7 @@ internal static class AppLayout
     private static string NormalizeDirectory(string path)
     {
         var fullPath = Path.GetFullPath(path);
-        // Example: C:\\x\\app becomes C:\\x\\app\\, so later comparisons and combines treat it as
+        // Example: C:\x\app becomes C:\x\app\, so later comparisons and combines treat it as
         // a directory.
         return fullPath.EndsWith(Path.DirectorySeparatorChar)
             ? fullPath

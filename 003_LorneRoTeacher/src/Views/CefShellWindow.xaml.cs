@@ -57,13 +57,13 @@ public partial class CefShellWindow : Window
 
     private static string GetCurrentVersion()
     {
-        var productVersion = FileVersionInfo
+        var fileVersion = FileVersionInfo
             .GetVersionInfo(Environment.ProcessPath ?? string.Empty)
             .FileVersion;
 
-        return string.IsNullOrWhiteSpace(productVersion)
+        return string.IsNullOrWhiteSpace(fileVersion)
             ? "0.0.0.0"
-            : productVersion;
+            : fileVersion;
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
